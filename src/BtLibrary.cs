@@ -8,8 +8,6 @@ using InTheHand.Net.Sockets;
 using System.Net.NetworkInformation;
 
 using InTheHand.Net;
-using InTheHand.Net.Ports;
-using InTheHand.Windows.Forms;
 
 using System.Windows.Forms;
 
