@@ -92,7 +92,8 @@ namespace InTheHand.Net.Sockets
         }
 
         private static IEnumerable<BluetoothDeviceInfo> Devices() {
-            string[] lines = BluetoothRadio.Lines() ?? new string[1];
+            string[] lines = BluetoothRadio.Lines();
+            if (null == lines) return new BluetoothDeviceInfo[0];
             return lines.Skip(1).Select(l => l.Trim().Split(new[] { ' ' }, 3)).Select(p => new BluetoothDeviceInfo {
                 DeviceAddress = BluetoothAddress.Parse(p[0]), Port = int.Parse(p[1]), DeviceName = p[2] });
         }

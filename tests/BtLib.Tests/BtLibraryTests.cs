@@ -17,13 +17,13 @@ namespace btlib1.Tests
         private const string Sensor = "0011223344AA";
         private const string Silent = "0011223344BB";
         private TcpListener device = new TcpListener(IPAddress.Loopback, 0);
+        private string file = Path.GetTempFileName();
 
         public BtLibraryTests() {
             TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
             closed.Start();
             closed.Stop();
             device.Start();
-            string file = Path.GetTempFileName();
             File.WriteAllLines(file, new[] { "00A0C91E2B3C",
                 Sensor + " " + ((IPEndPoint)device.LocalEndpoint).Port + " Sensor",
                 Silent + " " + ((IPEndPoint)closed.LocalEndpoint).Port + " Silent one" });
@@ -32,6 +32,7 @@ namespace btlib1.Tests
 
         public void Dispose() {
             device.Stop();
+            File.Delete(file);
             Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", null);
         }
 
