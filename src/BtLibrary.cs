@@ -71,10 +71,11 @@ namespace btlib1
                     fixed (char *cp = devSnames) {
                         Console.WriteLine(devSnames.Length);
                         for (int i = 0; i < devSnames.Length && '\0' != cp[i]; i++){
-                            searchedDevices[i] = cp[i];
                             if (i >= maxLength) break;
+                            searchedDevices[i] = cp[i];
                         }
                     }
+                    btc.Close();
                     btc = null;
 
                     return num_of_founded_devices;
@@ -130,11 +131,13 @@ namespace btlib1
                     Console.Write("Btlib: socket exception: ");
                     Console.WriteLine(se.Message);
                     *error = se.ErrorCode; 
+                    btc.Close();
                     return (null);
                 }
                 catch {
                     Console.WriteLine("Btlib: WTF?!");
                     *error = 10060; //timeout
+                    btc.Close();
                     return null;
                 }
                 *error = 0;
@@ -222,9 +225,9 @@ namespace btlib1
                 pr = 0;
 
                 for (i = 0; i < add.Length; i++) {
-                    mac[i] = (char)add[i];
-                    pr = i;
                     if (i >= maxBuff) break;
+                    mac[i] = (char)add[i];
+                    pr = i + 1;
                 }
 
                 return pr;

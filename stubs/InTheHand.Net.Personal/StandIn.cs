@@ -91,6 +91,10 @@ namespace InTheHand.Net.Sockets
             Client.Connect(IPAddress.Loopback, d.Port);
         }
 
+        public void Close() {
+            Client.Close();
+        }
+
         private static IEnumerable<BluetoothDeviceInfo> Devices() {
             string[] lines = BluetoothRadio.Lines();
             if (null == lines) return new BluetoothDeviceInfo[0];

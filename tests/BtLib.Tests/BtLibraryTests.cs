@@ -50,6 +50,9 @@ namespace btlib1.Tests
             fixed (char* f = found) {
                 Assert.Equal(2, BtLibrary.searchBluetoothDevices(f, found.Length, null));
                 Assert.Equal("Sensor*|*0011223344AA|*|Silent one*|*0011223344BB|*|", new string(f));
+                Array.Clear(found, 0, found.Length);
+                Assert.Equal(2, BtLibrary.searchBluetoothDevices(f, 6, null));
+                Assert.Equal("Sensor", new string(f));
                 Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", null);
                 Assert.Equal(-1, BtLibrary.searchBluetoothDevices(f, found.Length, null));
             }
@@ -111,7 +114,7 @@ namespace btlib1.Tests
         public void MacAddrGivesTheRadiosBytes() {
             char[] mac = new char[6];
             fixed (char* m = mac) {
-                Assert.Equal(5, BtLibrary.getDeviceMacAddr(m, mac.Length));
+                Assert.Equal(6, BtLibrary.getDeviceMacAddr(m, mac.Length));
                 Assert.Equal(new byte[] { 0x00, 0xA0, 0xC9, 0x1E, 0x2B, 0x3C }, Array.ConvertAll(mac, c => (byte)c));
                 Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", null);
                 Assert.Equal(-1, BtLibrary.getDeviceMacAddr(m, mac.Length));
