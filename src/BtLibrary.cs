@@ -19,7 +19,6 @@ namespace btlib1
         public static unsafe int searchBluetoothDevices(char* searchedDevices, int maxLength, char* errorString) {
             BluetoothRadio n;
             BluetoothClient btc;
-            SocketException se;
             BluetoothDeviceInfo[] bdi;
             int num_of_founded_devices;
             int string_devices;
@@ -45,8 +44,7 @@ namespace btlib1
 
                 try {
                     btc = new BluetoothClient();
-                } catch (SocketException se0) {
-                    se = se0;
+                } catch (SocketException se) {
                     Console.Write("Btlib: socket exception: ");
                     Console.WriteLine(se.Message);
                     return (-2);
@@ -80,8 +78,7 @@ namespace btlib1
 
                     return num_of_founded_devices;
                 }
-                catch (SocketException se0) {
-                    se = se0;
+                catch (SocketException se) {
                     Console.Write("Btlib: socket exception: ");
                     Console.WriteLine(se.Message);
                     return (-3);
