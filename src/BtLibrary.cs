@@ -92,7 +92,7 @@ namespace btlib1
         public static unsafe BluetoothClient connectBluetoothDevice (char* deviceAddr, int*error) {
             BluetoothRadio n;
             BluetoothClient btc;
-            Guid PortScanner;
+            Guid serialPortService;
             string s;
             BluetoothAddress addr;
             unsafe {
@@ -116,13 +116,13 @@ namespace btlib1
                 btc = new BluetoothClient();
                 if (null == btc) { *error = -1; return (null); }
 
-                PortScanner = new Guid("00001101-0000-1000-8000-00805F9B34FB");
+                serialPortService = new Guid("00001101-0000-1000-8000-00805F9B34FB");
                 s = new string(deviceAddr);
                 addr = BluetoothAddress.Parse(s);
                 Console.WriteLine(addr.ToString());
 
                 try {
-                    btc.Connect(addr, PortScanner);
+                    btc.Connect(addr, serialPortService);
                 }
                 catch(SocketException se){
                     Console.Write("Btlib: socket exception: ");
