@@ -133,7 +133,7 @@ namespace btlib1
                 }
                 catch {
                     Console.WriteLine("Btlib: WTF?!");
-                    *error = 10060; //timeout
+                    *error = (int)SocketError.TimedOut;
                     btc.Close();
                     return null;
                 }
